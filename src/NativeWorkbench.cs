@@ -218,12 +218,9 @@ internal static class NativeWorkbench
             case "clipboardText":
                 return Clipboard.GetText();
             case "clipboardFile":
-                {
-                    // Returns the first dropped file with a listed image extension, or null if
-                    // there is none.
-                    var file = Clipboard.GetFileDropList().Cast<string>().FirstOrDefault(item => new[] { ".png", ".jpg", ".jpeg", ".webp", ".gif", ".bmp", ".avif" }.Contains(Path.GetExtension(item), StringComparer.OrdinalIgnoreCase));
-                    return file;
-                }
+                // Returns the first dropped file with a listed image extension, or null if there
+                // is none.
+                return Clipboard.GetFileDropList().Cast<string>().FirstOrDefault(item => new[] { ".png", ".jpg", ".jpeg", ".webp", ".gif", ".bmp", ".avif" }.Contains(Path.GetExtension(item), StringComparer.OrdinalIgnoreCase));
             case "clipboardWriteText":
                 Clipboard.SetText(Read(payload, "text"));
                 return true;
