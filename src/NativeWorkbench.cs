@@ -51,8 +51,7 @@ internal static class NativeWorkbench
             var envelope = serializer.Deserialize<Dictionary<string, object>>(Console.In.ReadToEnd());
             // A missing or non-object payload becomes an empty dictionary, so Read returns ""
             // instead of Execute failing on null.
-            object wrapped; IDictionary<string, object> payload = envelope.TryGetValue("payload", out wrapped) ? wrapped as IDictionary<string, object> : null;
-            payload = payload ?? new Dictionary<string, object>();
+            object wrapped; var payload = (envelope.TryGetValue("payload", out wrapped) ? wrapped as IDictionary<string, object> : null) ?? new Dictionary<string, object>();
             var result = Execute(Read(envelope, "operation"), payload);
             // Wrapping the value means a null result is still written as {"result":null}.
             Console.WriteLine(serializer.Serialize(new { result = result }));
